@@ -35,6 +35,7 @@ namespace ZP900_SO_Driver {
         const int SCAL_WU_POUND = 4;
 
         const int OPOS_PR_NONE = 0;
+        const int OPOS_PS_UNKNOWN = 2000;
 
     //Property Constants
         const int PIDX_NUMBER            = 0;
@@ -1323,6 +1324,13 @@ namespace ZP900_SO_Driver {
                 if (driverOpen) myResultCode = OPOS_E_ILLEGAL;
                 else myResultCode = OPOS_E_CLOSED;
             }
+        }
+
+        /// <summary>
+        /// The scale reports no power state (CapPowerReporting is OPOS_PR_NONE), so it is unknown.
+        /// </summary>
+        int PowerState {
+            get { return OPOS_PS_UNKNOWN; }
         }
 
         int ResultCode {
