@@ -769,9 +769,8 @@ namespace ZP900_SO_Driver {
         }
 
         /// <summary>
-        /// Compares units exactly. The parsed unit field is five characters plus a NUL, so it
-        /// matches only if the report fills the field exactly. Anything else returns POUND with
-        /// OPOS_E_FAILURE.
+        /// Compares units exactly, once the padding of the five-character field and its NUL are
+        /// trimmed. Anything else returns POUND with OPOS_E_FAILURE.
         /// </summary>
         public int WeightUnit             //UPOS Property
         //Returns the weight unit from within a specific structure
@@ -783,14 +782,15 @@ namespace ZP900_SO_Driver {
                     if (driverOpen)
                     {
                         myResultCode = OPOS_E_SUCCESS;
+                        string units = myWeight.units.TrimEnd(' ', '\0');
 
-                        if (myWeight.units == "kg")
+                        if (units == "kg")
                             return SCAL_WU_KILOGRAM;
-                        else if (myWeight.units == "lb")
+                        else if (units == "lb")
                             return SCAL_WU_POUND;
-                        else if (myWeight.units == "g")
+                        else if (units == "g")
                             return SCAL_WU_GRAM;
-                        else if (myWeight.units == "oz")
+                        else if (units == "oz")
                             return SCAL_WU_OUNCE;
                         else
                         {
@@ -1284,13 +1284,13 @@ namespace ZP900_SO_Driver {
         /// </summary>
         public decimal UnitPrice {
             get {
-                if (driverOpen) myResultCode = OPOS_E_CLOSED;
-                else myResultCode = OPOS_E_ILLEGAL;
+                if (driverOpen) myResultCode = OPOS_E_ILLEGAL;
+                else myResultCode = OPOS_E_CLOSED;
                 return 0m;
             }
             set {
-                if (driverOpen) myResultCode = OPOS_E_CLOSED;
-                else myResultCode = OPOS_E_ILLEGAL;
+                if (driverOpen) myResultCode = OPOS_E_ILLEGAL;
+                else myResultCode = OPOS_E_CLOSED;
             }
         }
 
