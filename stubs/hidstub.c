@@ -16,6 +16,7 @@ typedef struct { uint32_t cbSize; GUID InterfaceClassGuid; uint32_t Flags; uintp
 typedef struct { uint32_t Size; uint16_t VendorID, ProductID, VersionNumber; } HIDD_ATTRIBUTES;
 typedef struct { uint16_t Usage, UsagePage, InputReportByteLength, OutputReportByteLength, FeatureReportByteLength, Rest[27]; } HIDP_CAPS;
 typedef struct { int count; char **paths; } DEVICE_LIST;
+typedef unsigned char BOOLEAN;
 
 #define INVALID_HANDLE ((void *)-1)
 #define HIDP_STATUS_SUCCESS 0x00110000
@@ -93,7 +94,7 @@ void HidD_GetHidGuid(GUID *guid) {
     *guid = hid;
 }
 
-int HidD_GetAttributes(intptr_t handle, HIDD_ATTRIBUTES *attributes) {
+BOOLEAN HidD_GetAttributes(intptr_t handle, HIDD_ATTRIBUTES *attributes) {
     unsigned vendor, product, input, feature;
     FILE *file = open_device(handle, &vendor, &product, &input, &feature);
     if (!file) return 0;
@@ -104,7 +105,7 @@ int HidD_GetAttributes(intptr_t handle, HIDD_ATTRIBUTES *attributes) {
     return 1;
 }
 
-int HidD_GetPreparsedData(intptr_t handle, HIDP_CAPS **preparsed) {
+BOOLEAN HidD_GetPreparsedData(intptr_t handle, HIDP_CAPS **preparsed) {
     unsigned vendor, product, input, feature;
     FILE *file = open_device(handle, &vendor, &product, &input, &feature);
     if (!file) return 0;
@@ -120,13 +121,13 @@ int HidP_GetCaps(const HIDP_CAPS *preparsed, HIDP_CAPS *caps) {
     return HIDP_STATUS_SUCCESS;
 }
 
-int HidD_FreePreparsedData(HIDP_CAPS *preparsed) {
+BOOLEAN HidD_FreePreparsedData(HIDP_CAPS *preparsed) {
     free(preparsed);
     return 1;
 }
 
 /* Fills the buffer after byte 0 from the device's line for the report ID in byte 0, zero-padded. */
-int HidD_GetInputReport(intptr_t handle, uint8_t *buffer, uint32_t length) {
+BOOLEAN HidD_GetInputReport(intptr_t handle, uint8_t *buffer, uint32_t length) {
     unsigned vendor, product, input, feature;
     FILE *file = open_device(handle, &vendor, &product, &input, &feature);
     if (!file) return 0;
@@ -148,7 +149,7 @@ int HidD_GetInputReport(intptr_t handle, uint8_t *buffer, uint32_t length) {
 }
 
 /* Shows the feature report as hex on stderr, where a real device would act on it. */
-int HidD_SetFeature(intptr_t handle, const uint8_t *buffer, uint32_t length) {
+BOOLEAN HidD_SetFeature(intptr_t handle, const uint8_t *buffer, uint32_t length) {
     fprintf(stderr, "hid stand-in: feature report");
     for (uint32_t i = 0; i < length; i++) fprintf(stderr, " %02X", buffer[i]);
     fprintf(stderr, "\n");
