@@ -44,15 +44,16 @@ static FILE *open_device(intptr_t handle, unsigned *vendor, unsigned *product, u
 static int dot_file(const struct dirent *entry) { return entry->d_name[0] != '.'; }
 
 void *SetupDiGetClassDevs(const GUID *guid, const void *enumerator, void *parent, uint32_t flags) {
+    const char *folder = device_folder();
     struct dirent **entries;
-    int count = scandir(device_folder(), &entries, dot_file, alphasort);
+    int count = scandir(folder, &entries, dot_file, alphasort);
     if (count < 0) return INVALID_HANDLE;
     DEVICE_LIST *list = malloc(sizeof *list);
     list->count = count;
-    list->paths = malloc(sizeof(char *) * (count ? count : 1));
+    list->paths = malloc(sizeof(char *) * count);
     for (int i = 0; i < count; i++) {
-        list->paths[i] = malloc(strlen(device_folder()) + strlen(entries[i]->d_name) + 2);
-        sprintf(list->paths[i], "%s/%s", device_folder(), entries[i]->d_name);
+        list->paths[i] = malloc(strlen(folder) + strlen(entries[i]->d_name) + 2);
+        sprintf(list->paths[i], "%s/%s", folder, entries[i]->d_name);
         free(entries[i]);
     }
     free(entries);
@@ -129,11 +130,11 @@ BOOLEAN HidD_FreePreparsedData(HIDP_CAPS *preparsed) {
 /* Fills the buffer after byte 0 from the device's line for the report ID in byte 0, zero-padded. */
 BOOLEAN HidD_GetInputReport(intptr_t handle, uint8_t *buffer, uint32_t length) {
     unsigned vendor, product, input, feature;
-    FILE *file = open_device(handle, &vendor, &product, &input, &feature);
+    FILE *file = length > 0 ? open_device(handle, &vendor, &product, &input, &feature) : NULL;
     if (!file) return 0;
     char line[1024];
     int found = 0;
-    while (!found && length > 0 && fgets(line, sizeof line, file)) {
+    while (!found && fgets(line, sizeof line, file)) {
         char *bytes;
         long id = strtol(line, &bytes, 10);
         if (bytes == line || id != buffer[0]) continue;
