@@ -304,11 +304,11 @@ namespace ZP900_SO_Driver {
 
         /// <summary>
         /// Turns a decimal weight string into thousandths, truncating toward zero. For example,
-        /// "1.2345" becomes 1234.5 and returns 1234. The string is parsed with the current
-        /// culture's number format.
+        /// "1.2345" becomes 1234.5 and returns 1234. The scale sends a period as the decimal
+        /// point, so the string is parsed with the invariant culture's number format.
         /// </summary>
         private int FormattedWeight(string wtString) {
-            Double rawWeight = Convert.ToDouble(wtString) * 1000;
+            Double rawWeight = Convert.ToDouble(wtString, System.Globalization.CultureInfo.InvariantCulture) * 1000;
             return ((int)rawWeight);
         }
 
@@ -653,7 +653,7 @@ namespace ZP900_SO_Driver {
                                     myResultCode = OPOS_E_SUCCESS;
 
                                     //Compare approved capacities and return the largest available.
-                                    if (capacity1 > capacity2)
+                                    if (capacity1 > capacity2 && capacity1 > capacity3)
                                         return capacity1;
                                     else if (capacity2 > capacity3)
                                         return capacity2;
@@ -887,7 +887,7 @@ namespace ZP900_SO_Driver {
                     else myResultCode = OPOS_E_DISABLED;
                 else myResultCode = OPOS_E_NOTCLAIMED;
             else myResultCode = OPOS_E_CLOSED;
-            return OPOS_E_SUCCESS;
+            return myResultCode;
         }
 
         /// <summary>
@@ -1118,12 +1118,11 @@ namespace ZP900_SO_Driver {
         }
 
         /// <summary>
-        /// Records a message for lastError and sets myResultCode to 4, which is the OPOS_S_ERROR
-        /// state value.
+        /// Records a message for lastError and sets myResultCode to OPOS_E_ILLEGAL.
         /// </summary>
         void ReadOnlySetPropertyNumberError(int PropertyIndex) {
             lastError = "Attempt to set read only property number " + PropertyIndex.ToString();
-            myResultCode = OPOS_S_ERROR;
+            myResultCode = OPOS_E_ILLEGAL;
         }
 
         /// <summary>
@@ -1214,7 +1213,7 @@ namespace ZP900_SO_Driver {
 
         void ReadOnlySetPropertyStringError(int PropertyIndex) {
             lastError = "Attempt to set read only property string " + PropertyIndex.ToString();
-            myResultCode = OPOS_S_ERROR;
+            myResultCode = OPOS_E_ILLEGAL;
         }
 
         public void SetPropertyString(int PropIndex, string Str_Val) {

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
 using Xunit;
@@ -131,6 +132,7 @@ namespace ZP900_SO_Driver.Tests {
             Assert.Equal(CLOSED, scale.ReadWeight(ref weight, 0));
             Assert.Equal(CLOSED, scale.ZeroScale());
             Assert.Equal(CLOSED, scale.ReleaseDevice());
+            Assert.Equal(CLOSED, scale.CheckHealth(1));
             scale.SetPropertyNumber(PIDX_DeviceEnabled, 1);
             Assert.Equal(CLOSED, ResultCode);
 
@@ -138,12 +140,14 @@ namespace ZP900_SO_Driver.Tests {
             Assert.Equal(NOTCLAIMED, scale.ReadWeight(ref weight, 0));
             Assert.Equal(NOTCLAIMED, scale.ZeroScale());
             Assert.Equal(NOTCLAIMED, scale.ReleaseDevice());
+            Assert.Equal(NOTCLAIMED, scale.CheckHealth(1));
             scale.SetPropertyNumber(PIDX_DeviceEnabled, 1);
             Assert.Equal(NOTCLAIMED, ResultCode);
 
             scale.ClaimDevice(0);
             Assert.Equal(DISABLED, scale.ReadWeight(ref weight, 0));
             Assert.Equal(DISABLED, scale.ZeroScale());
+            Assert.Equal(DISABLED, scale.CheckHealth(1));
             Assert.Equal(0, weight);
         }
 
@@ -158,6 +162,19 @@ namespace ZP900_SO_Driver.Tests {
             // The stand-in reads the file on each call, as a scale reports a new weight.
             File.WriteAllText(Path.Combine(Folder, "device0"), Scale(weight: "3   002.005  000.000  002.00501kg   00001"));
             Assert.Equal(2005, Read());
+
+            // The scale's period stays the decimal point where the machine's culture uses a comma.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            comma.NumberFormat.NumberGroupSeparator = ".";
+            CultureInfo.CurrentCulture = comma;
+            try {
+                Assert.Equal(2005, Read());
+            }
+            finally {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         // Status: digit, then zero, motion, under, over and tare flags, active scale and band.
@@ -297,9 +314,9 @@ namespace ZP900_SO_Driver.Tests {
             Assert.Equal(SUCCESS, ResultCode);
 
             scale.SetPropertyNumber(PIDXScal_MaximumWeight, 1);
-            Assert.Equal(4, ResultCode);
+            Assert.Equal(ILLEGAL, ResultCode);
             scale.SetPropertyString(PIDX_DeviceName, "other");
-            Assert.Equal(4, ResultCode);
+            Assert.Equal(ILLEGAL, ResultCode);
             Assert.Equal("Contoso Weighing Scale", scale.GetPropertyString(PIDX_DeviceName));
         }
 
@@ -318,7 +335,7 @@ namespace ZP900_SO_Driver.Tests {
             Assert.Equal(CLOSED, ResultCode);
             Enable(Scale());
 
-            Assert.Equal(SUCCESS, scale.CheckHealth(1));
+            Assert.Equal(ILLEGAL, scale.CheckHealth(1));
             Assert.Equal(ILLEGAL, ResultCode);
             Assert.Equal(ILLEGAL, scale.ClearInput());
             Assert.Equal(ILLEGAL, scale.DisplayText("1.250 kg"));
