@@ -309,7 +309,7 @@ namespace ZP900_SO_Driver {
         /// </summary>
         private int FormattedWeight(string wtString) {
             Double rawWeight = Convert.ToDouble(wtString, System.Globalization.CultureInfo.InvariantCulture) * 1000;
-            return ((int)rawWeight);
+            return (int)rawWeight;
         }
 
         /// <summary>
@@ -387,20 +387,20 @@ namespace ZP900_SO_Driver {
                 // its nine characters.
                 byte[] weightString = new byte[weightStringLength + 1];
 
-                System.Array.Copy((Array)inWeightReportBuffer, offset, (Array)weightString, 0, weightStringLength);
-                myWeight.grossWeight = System.Text.Encoding.ASCII.GetString(weightString);
+                Array.Copy(inWeightReportBuffer, offset, weightString, 0, weightStringLength);
+                myWeight.grossWeight = Encoding.ASCII.GetString(weightString);
                 offset += weightStringLength;
 
                 // A fresh array is allocated for each field so that no bytes carry over from the
                 // previous field.
                 weightString = new byte[weightStringLength + 1];
-                System.Array.Copy((Array)inWeightReportBuffer, offset, (Array)weightString, 0, weightStringLength);
-                myWeight.tareWeight = System.Text.Encoding.ASCII.GetString(weightString);
+                Array.Copy(inWeightReportBuffer, offset, weightString, 0, weightStringLength);
+                myWeight.tareWeight = Encoding.ASCII.GetString(weightString);
                 offset += weightStringLength;
 
                 weightString = new byte[weightStringLength + 1];
-                System.Array.Copy((Array)inWeightReportBuffer, offset, (Array)weightString, 0, weightStringLength);
-                myWeight.netWeight = System.Text.Encoding.ASCII.GetString(weightString);
+                Array.Copy(inWeightReportBuffer, offset, weightString, 0, weightStringLength);
+                myWeight.netWeight = Encoding.ASCII.GetString(weightString);
                 offset += weightStringLength;
 
                 // Same ASCII-digit conversion as in ParseStatusReport. Unlike there, a byte below
@@ -409,8 +409,8 @@ namespace ZP900_SO_Driver {
                 myWeight.scaleID = Convert.ToInt32(inWeightReportBuffer[offset++] - 48);
 
                 byte[] unitString = new byte[unitStringLength + 1];
-                System.Array.Copy((Array)inWeightReportBuffer, offset, (Array)unitString, 0, unitStringLength);
-                myWeight.units = System.Text.Encoding.ASCII.GetString(unitString);
+                Array.Copy(inWeightReportBuffer, offset, unitString, 0, unitStringLength);
+                myWeight.units = Encoding.ASCII.GetString(unitString);
                 offset += unitStringLength;
                 // These flags are stored but never read; ReadWeight decides errors from myStatus
                 // instead.
@@ -460,7 +460,7 @@ namespace ZP900_SO_Driver {
         /// Close always returns success, even when no device was open.
         /// </summary>
         public int CloseService() {
-            return (Close());
+            return Close();
         }
 
         private int Close() {
@@ -521,7 +521,7 @@ namespace ZP900_SO_Driver {
                         if (!(hidHandle.IsInvalid)) {
                             // Size must be set before the call so that HidD_GetAttributes accepts
                             // the structure.
-                            MyHid.DeviceAttributes.Size = System.Runtime.InteropServices.Marshal.SizeOf(MyHid.DeviceAttributes);
+                            MyHid.DeviceAttributes.Size = Marshal.SizeOf(MyHid.DeviceAttributes);
                             success = Hid.HidD_GetAttributes(hidHandle, ref MyHid.DeviceAttributes);
                             if (success) {
                                 if ((MyHid.DeviceAttributes.VendorID == myVendorID &&
@@ -644,11 +644,11 @@ namespace ZP900_SO_Driver {
                                 // capacity1 always ends with a NUL after parsing, so it never
                                 // equals "". A failed parse throws before any later field is
                                 // assigned.
-                                if (myCapacity.capacity1.ToString() != "" && myCapacity.capacity2 != null && myCapacity.capacity3 != null)
+                                if (myCapacity.capacity1 != "" && myCapacity.capacity2 != null && myCapacity.capacity3 != null)
                                 {
-                                    capacity1 = (FormattedWeight(myCapacity.capacity1));
-                                    capacity2 = (FormattedWeight(myCapacity.capacity2));
-                                    capacity3 = (FormattedWeight(myCapacity.capacity3));
+                                    capacity1 = FormattedWeight(myCapacity.capacity1);
+                                    capacity2 = FormattedWeight(myCapacity.capacity2);
+                                    capacity3 = FormattedWeight(myCapacity.capacity3);
 
                                     myResultCode = OPOS_E_SUCCESS;
 
@@ -703,33 +703,33 @@ namespace ZP900_SO_Driver {
                 int offset = 1;
                 Byte[] capacityString = new Byte[weightStringLength + 1];
 
-                System.Array.Copy((Array)inLimitsReportBuffer, offset, (Array)capacityString, 0, weightStringLength);
-                myCapacity.capacity1 = System.Text.Encoding.ASCII.GetString(capacityString);
+                Array.Copy(inLimitsReportBuffer, offset, capacityString, 0, weightStringLength);
+                myCapacity.capacity1 = Encoding.ASCII.GetString(capacityString);
                 offset += weightStringLength;
 
                 capacityString = new Byte[weightStringLength + 1];
-                System.Array.Copy((Array)inLimitsReportBuffer, offset, (Array)capacityString, 0, weightStringLength);
-                myCapacity.capacity2 = System.Text.Encoding.ASCII.GetString(capacityString);
+                Array.Copy(inLimitsReportBuffer, offset, capacityString, 0, weightStringLength);
+                myCapacity.capacity2 = Encoding.ASCII.GetString(capacityString);
                 offset += weightStringLength;
 
                 capacityString = new Byte[weightStringLength + 1];
-                System.Array.Copy((Array)inLimitsReportBuffer, offset, (Array)capacityString, 0, weightStringLength);
-                myCapacity.capacity3 = System.Text.Encoding.ASCII.GetString(capacityString);
+                Array.Copy(inLimitsReportBuffer, offset, capacityString, 0, weightStringLength);
+                myCapacity.capacity3 = Encoding.ASCII.GetString(capacityString);
                 offset += weightStringLength;
 
                 capacityString = new Byte[weightStringLength + 1];
-                System.Array.Copy((Array)inLimitsReportBuffer, offset, (Array)capacityString, 0, weightStringLength);
-                myIncrement.increment_1 = System.Text.Encoding.ASCII.GetString(capacityString);
+                Array.Copy(inLimitsReportBuffer, offset, capacityString, 0, weightStringLength);
+                myIncrement.increment_1 = Encoding.ASCII.GetString(capacityString);
                 offset += weightStringLength;
 
                 capacityString = new Byte[weightStringLength + 1];
-                System.Array.Copy((Array)inLimitsReportBuffer, offset, (Array)capacityString, 0, weightStringLength);
-                myIncrement.increment_2 = System.Text.Encoding.ASCII.GetString(capacityString);
+                Array.Copy(inLimitsReportBuffer, offset, capacityString, 0, weightStringLength);
+                myIncrement.increment_2 = Encoding.ASCII.GetString(capacityString);
                 offset += weightStringLength;
 
                 capacityString = new Byte[weightStringLength + 1];
-                System.Array.Copy((Array)inLimitsReportBuffer, offset, (Array)capacityString, 0, weightStringLength);
-                myIncrement.increment_3 = System.Text.Encoding.ASCII.GetString(capacityString);
+                Array.Copy(inLimitsReportBuffer, offset, capacityString, 0, weightStringLength);
+                myIncrement.increment_3 = Encoding.ASCII.GetString(capacityString);
                 offset += weightStringLength;
 
                 return true;
@@ -751,7 +751,7 @@ namespace ZP900_SO_Driver {
                     if (driverOpen)
                     {
                         myResultCode = OPOS_E_SUCCESS;
-                        return (FormattedWeight(myWeight.grossWeight));
+                        return FormattedWeight(myWeight.grossWeight);
                     }
                     else
                     {
@@ -1404,7 +1404,7 @@ namespace ZP900_SO_Driver {
 
         int CapPowerReporting {
             get {
-                return (OPOS_PR_NONE);
+                return OPOS_PR_NONE;
             }
         }
 
