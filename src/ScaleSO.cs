@@ -283,11 +283,11 @@ namespace ZP900_SO_Driver {
 
                 // A flag is false only for ASCII '0' (0x30). Any other byte, including a binary 0,
                 // counts as set.
-                myStatus.zero = (inWeightReportBuffer[offset++].Equals((byte)0x30) ? false : true);
-                myStatus.motion = (inWeightReportBuffer[offset++].Equals((byte)0x30) ? false : true);
-                myStatus.underCapacity = (inWeightReportBuffer[offset++].Equals((byte)0x30) ? false : true);
-                myStatus.overCapacity = (inWeightReportBuffer[offset++].Equals((byte)0x30) ? false : true);
-                myStatus.tare = (inWeightReportBuffer[offset++].Equals((byte)0x30) ? false : true);
+                myStatus.zero = inWeightReportBuffer[offset++] != 0x30;
+                myStatus.motion = inWeightReportBuffer[offset++] != 0x30;
+                myStatus.underCapacity = inWeightReportBuffer[offset++] != 0x30;
+                myStatus.overCapacity = inWeightReportBuffer[offset++] != 0x30;
+                myStatus.tare = inWeightReportBuffer[offset++] != 0x30;
 
                 // These two bytes are kept as raw byte values, not ASCII digits, so '1' is stored
                 // as 49.
@@ -414,10 +414,10 @@ namespace ZP900_SO_Driver {
                 offset += unitStringLength;
                 // These flags are stored but never read; ReadWeight decides errors from myStatus
                 // instead.
-                myWeight.wtMotion = (inWeightReportBuffer[offset++].Equals((byte)0x30) ? false : true);
-                myWeight.wtZero = (inWeightReportBuffer[offset++].Equals((byte)0x30) ? false : true);
-                myWeight.wtUnder = (inWeightReportBuffer[offset++].Equals((byte)0x30) ? false : true);
-                myWeight.wtOver = (inWeightReportBuffer[offset++].Equals((byte)0x30) ? false : true);
+                myWeight.wtMotion = inWeightReportBuffer[offset++] != 0x30;
+                myWeight.wtZero = inWeightReportBuffer[offset++] != 0x30;
+                myWeight.wtUnder = inWeightReportBuffer[offset++] != 0x30;
+                myWeight.wtOver = inWeightReportBuffer[offset++] != 0x30;
                 myWeight.wtBand = Convert.ToInt32(inWeightReportBuffer[offset++] - 48);
 
                 return true;
@@ -466,8 +466,8 @@ namespace ZP900_SO_Driver {
         private int Close() {
             // Closes the handle only if one exists and is still valid. The state flags below are
             // cleared either way.
-            if (!(hidHandle == null))
-                if (!(hidHandle.IsInvalid))
+            if (hidHandle != null)
+                if (!hidHandle.IsInvalid)
                     hidHandle.Close();
 
             myDeviceDetected = false;
@@ -518,7 +518,7 @@ namespace ZP900_SO_Driver {
                         // claiming read or write access. Both sharing modes allow other programs
                         // to open the device as well.
                         hidHandle = FileIO.CreateFile(devicePathName[index], 0, FileIO.FILE_SHARE_WRITE | FileIO.FILE_SHARE_READ, IntPtr.Zero, FileIO.OPEN_EXISTING, 0, 0);
-                        if (!(hidHandle.IsInvalid)) {
+                        if (!hidHandle.IsInvalid) {
                             // Size must be set before the call so that HidD_GetAttributes accepts
                             // the structure.
                             MyHid.DeviceAttributes.Size = Marshal.SizeOf(MyHid.DeviceAttributes);
