@@ -10,7 +10,7 @@ namespace ZP900_SO_Driver
     public interface IOPOSScale
     {
         int CheckHealth(int Level);
-        int ClaimDevice(int @Timeout);
+        int ClaimDevice(int Timeout);
         int ClearInput();
         int CloseService();
         int COFreezeEvents(int bFreeze);
@@ -22,16 +22,16 @@ namespace ZP900_SO_Driver
         int DisplayText(string sText);
         int GetOpenResult();
         int GetPropertyNumber(int PropIndex);
-        string GetPropertyString(int PropIndexAs);
+        string GetPropertyString(int PropIndex);
         decimal GetSalesPrice();
         decimal GetUnitPrice();
         /// <summary>
         /// Must succeed before other calls; GetOpenResult reports the outcome.
         /// </summary>
-        int OpenService(string @deviceClass, string DeviceName, object pDispatch);
-        int ReadWeight(ref int pWeightData, int @Timeout);
+        int OpenService(string deviceClass, string DeviceName, object pDispatch);
+        int ReadWeight(ref int pWeightData, int Timeout);
         int ReleaseDevice();
-        void SetPropertyNumber(int PropIndex, int @Number);
+        void SetPropertyNumber(int PropIndex, int Number);
         void SetPropertyString(int PropIndex, string pString);
         void SetUnitPrice(decimal currencyUnitPrice);
         int ZeroScale();

@@ -159,7 +159,7 @@ namespace ZP900_SO_Driver {
                               scaleControlReport,
                               scaleWeightLimitsReport,
                               scaleStatisticsReport,
-                              scaleInforReport,
+                              scaleInfoReport,
                               scaleUsbInfoReport;
         private string myDevicePathName;
         private IntPtr deviceNotificationHandle;
@@ -240,7 +240,7 @@ namespace ZP900_SO_Driver {
             scaleStatusReport = 4;
             scaleWeightLimitsReport = 5;
             scaleStatisticsReport = 6;
-            scaleInforReport = 7;
+            scaleInfoReport = 7;
             scaleUsbInfoReport = 8;
         }
 
@@ -272,27 +272,27 @@ namespace ZP900_SO_Driver {
         /// <summary>
         /// Parses the ASCII status report into myStatus, starting after the report ID byte.
         /// </summary>
-        private bool ParseStatusReport(Byte[] inWeightReportBuffer) {
+        private bool ParseStatusReport(Byte[] inStatusReportBuffer) {
             try {
                 int offset = 1;
 
                 // Subtracting 48 turns an ASCII digit into its value, e.g. '3' (0x33) becomes 3. A
                 // byte below '0' gives a negative number, so Convert.ToByte throws and the parse
                 // returns false.
-                myStatus.scaleStatus = Convert.ToByte(inWeightReportBuffer[offset++] - 48);
+                myStatus.scaleStatus = Convert.ToByte(inStatusReportBuffer[offset++] - 48);
 
                 // A flag is false only for ASCII '0' (0x30). Any other byte, including a binary 0,
                 // counts as set.
-                myStatus.zero = inWeightReportBuffer[offset++] != 0x30;
-                myStatus.motion = inWeightReportBuffer[offset++] != 0x30;
-                myStatus.underCapacity = inWeightReportBuffer[offset++] != 0x30;
-                myStatus.overCapacity = inWeightReportBuffer[offset++] != 0x30;
-                myStatus.tare = inWeightReportBuffer[offset++] != 0x30;
+                myStatus.zero = inStatusReportBuffer[offset++] != 0x30;
+                myStatus.motion = inStatusReportBuffer[offset++] != 0x30;
+                myStatus.underCapacity = inStatusReportBuffer[offset++] != 0x30;
+                myStatus.overCapacity = inStatusReportBuffer[offset++] != 0x30;
+                myStatus.tare = inStatusReportBuffer[offset++] != 0x30;
 
                 // These two bytes are kept as raw byte values, not ASCII digits, so '1' is stored
                 // as 49.
-                myStatus.activeScale = Convert.ToInt32(inWeightReportBuffer[offset++]);
-                myStatus.rangeBand = Convert.ToInt32(inWeightReportBuffer[offset]);
+                myStatus.activeScale = Convert.ToInt32(inStatusReportBuffer[offset++]);
+                myStatus.rangeBand = Convert.ToInt32(inStatusReportBuffer[offset]);
 
                 return true;
             }
