@@ -28,7 +28,7 @@ namespace ZP900_SO_Driver {
         const int OPOS_E_BUSY = 113;
         const int OPOS_E_EXTENDED = 114;
 
-    //SCAL Bizarre constant value
+    //SCAL weight unit values
         const int SCAL_WU_GRAM = 1;
         const int SCAL_WU_KILOGRAM = 2;
         const int SCAL_WU_OUNCE = 3;
@@ -435,7 +435,7 @@ namespace ZP900_SO_Driver {
                         if (deviceEnabled) {
                             // The buffer size comes from the capabilities read in Open.
                             Byte[] Buffer = new Byte[MyHid.Capabilities.FeatureReportByteLength];
-                            Buffer[0] = 2;
+                            Buffer[0] = scaleControlReport;
                             Buffer[1] = 0;
                             Buffer[2] = 0x5A;
                             if (MyHid.SendFeatureReport(hidHandle, Buffer))
@@ -1351,10 +1351,7 @@ namespace ZP900_SO_Driver {
         int ServiceObjectVersion
         {
             get {
-                // 1000000 + 6000 = 1006000.
-                int ReturnVal = PIDX_STRING;
-                ReturnVal += 6000;
-                return ReturnVal;
+                return 1006000;
             }
         }
 
